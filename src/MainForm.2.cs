@@ -91,7 +91,7 @@ namespace TeldeVik
             }
             if (requireUoSource && !HasMinimumUoData(sourceUo) && !HasMinimumUoData(CompatUo)) throw new InvalidOperationException("Os arquivos essenciais do Ultima Online ainda não foram localizados.");
         }
-        static bool PathsOverlap(string first, string second) { string a = first.TrimEnd('\\') + "\\"; string b = second.TrimEnd('\\') + "\\"; return string.Equals(first, second, StringComparison.OrdinalIgnoreCase) || a.StartsWith(b, StringComparison.OrdinalIgnoreCase) || b.StartsWith(a, StringComparison.OrdinalIgnoreCase); }
+        static bool PathsOverlap(string first, string second) { string a = first.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; string b = second.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar; return string.Equals(first, second, StringComparison.OrdinalIgnoreCase) || a.StartsWith(b, StringComparison.OrdinalIgnoreCase) || b.StartsWith(a, StringComparison.OrdinalIgnoreCase); }
         async Task<bool> ConfigureFirstUse()
         {
             installMode = ShowInstallModeDialog();

@@ -221,8 +221,8 @@ namespace TeldeVik
                 dialog.Controls.Add(listPanel); dialog.Controls.Add(toolPanel); dialog.Controls.Add(footer); dialog.Controls.Add(header);
                 dialog.Shown += (sender, e) => list.Focus();
                 // Directory.Exists returns false for null, so without a usable initial folder the
-                // picker opens at the root of the system drive.
-                navigate(Directory.Exists(initial) ? initial : Path.GetPathRoot(Environment.SystemDirectory));
+                // picker opens at the root of the drive that holds the user's profile.
+                navigate(Directory.Exists(initial) ? initial : Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
                 return dialog.ShowDialog(this) == DialogResult.OK ? chosen : null;
             }
         }

@@ -32,14 +32,14 @@ namespace TeldeVik {
   void ValidateExtractedUo(string staging,string inventoryPath,UoPackageManifest manifest,IProgress<InstallProgress> reporter){
    UoInventoryItem[] inventory=json.Deserialize<UoInventoryItem[]>(File.ReadAllText(inventoryPath));
    if(inventory==null || inventory.Length!=manifest.sanitizedFileCount) throw new InvalidDataException("A quantidade de arquivos do Ultima Online não corresponde ao inventário.");
-   // The trailing backslash stops a sibling folder such as "C:\stage2" from passing a prefix check
+   // The trailing separator stops a sibling folder such as "C:\stage2" from passing a prefix check
    // against "C:\stage".
-   string root=Path.GetFullPath(staging).TrimEnd('\\')+"\\";
+   string root=Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
    for(int i=0;i<inventory.Length;i++){
     UoInventoryItem item=inventory[i];
     // A null or empty path resolves to the staging folder itself and then fails either the prefix
     // check or File.Exists.
-    string relative=(item.relativePath??"").Replace('/','\\');
+    string relative=(item.relativePath??"").Replace('/',Path.DirectorySeparatorChar);
     string file=Path.GetFullPath(Path.Combine(staging,relative));
     if(!file.StartsWith(root,StringComparison.OrdinalIgnoreCase) || !File.Exists(file) || SafeLength(file)!=item.bytes || !Hash(file).Equals(item.sha256,StringComparison.OrdinalIgnoreCase))
      throw new InvalidDataException("Falha na verificação do arquivo "+(item.relativePath??"(sem nome)")+".");
@@ -135,6 +135,11 @@ namespace TeldeVik {
    }
    return "Ocorreu um erro inesperado. Tente novamente. Se continuar, use Gerar diagnóstico nas opções avançadas. Detalhe: "+SafeMessage(error);
   }
+
+  /// <summary>
+  /// The exception's own text for the player; an exception without one gives its type's name.
+  /// </summary>
+  static string SafeMessage(Exception error){return error==null?"Erro desconhecido.":String.IsNullOrWhiteSpace(error.Message)?error.GetType().Name:error.Message;}
 
   static void ValidateDiskSpace(string destination,long required){
    string root=Path.GetPathRoot(Path.GetFullPath(destination));
@@ -276,13 +281,13 @@ namespace TeldeVik {
    }finally{if(File.Exists(tmp))File.Delete(tmp);}
   }
   static void ExtractArchiveWithProgress(string archive,string destination,Action<long,long> progressChanged){
-   string root=Path.GetFullPath(destination).TrimEnd('\\')+"\\";
+   string root=Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
    using(var zip=System.IO.Compression.ZipFile.OpenRead(archive)){
     // The total counts only file entries, since an empty Name marks a directory entry.
     long total=System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(zip.Entries,entry=>!String.IsNullOrEmpty(entry.Name)),entry=>entry.Length);
     long done=0;
     foreach(var entry in zip.Entries){
-     string name=entry.FullName.Replace('/','\\');
+     string name=entry.FullName.Replace('/',Path.DirectorySeparatorChar);
      string dest=Path.GetFullPath(Path.Combine(destination,name));
      // An entry whose path resolves outside the destination aborts extraction before any file is
      // written for it.
@@ -327,6 +332,19 @@ namespace TeldeVik {
     AtomicPromote(tmp,destination);
    }finally{if(File.Exists(tmp))File.Delete(tmp);} 
   }
+  /// <summary>
+  /// A file already at the destination is replaced in one step, so the name never points at a
+  /// half-written file.
+  /// </summary>
+  static void AtomicPromote(string finished,string destination){if(File.Exists(destination))File.Replace(finished,destination,null);else File.Move(finished,destination);}
+  /// <summary>
+  /// The path below root, for a path that GetFiles or GetDirectories returned under that root.
+  /// </summary>
+  static string Rel(string root,string path){return path.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);}
+  /// <summary>
+  /// The SHA-256 of the file's bytes as lower-case hex.
+  /// </summary>
+  static string Hash(string path){using(var sha=SHA256.Create())using(var stream=File.OpenRead(path))return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}
   /// <summary>
   /// Missing or unreadable files count as 0 bytes.
   /// </summary>

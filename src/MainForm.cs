@@ -177,7 +177,7 @@ namespace TeldeVik
             var fullNotes = new LinkLabel { Text = "ABRIR PATCH NOTES COMPLETOS  ↗", AutoSize = true,
                 LinkColor = Color.FromArgb(205, 171, 78), ActiveLinkColor = Color.FromArgb(232, 205, 135),
                 VisitedLinkColor = Color.FromArgb(205, 171, 78), Font = new Font("Segoe UI Semibold", 8F, FontStyle.Bold), Location = new Point(1, 9), TabStop = true };
-            fullNotes.LinkClicked += delegate { OpenUrl(PatchNotesUrl); };
+            fullNotes.LinkClicked += delegate { OpenUrl(ConfiguredUrl("NORLELOR_PATCH_NOTES_URL", PatchNotesUrl)); };
             linkPanel.Controls.Add(fullNotes);
             newsBox.Dock = DockStyle.Fill; newsBox.ReadOnly = true; newsBox.BorderStyle = BorderStyle.None;
             newsBox.BackColor = Color.FromArgb(10, 43, 52); newsBox.ForeColor = Color.FromArgb(236, 231, 218);
@@ -295,7 +295,7 @@ namespace TeldeVik
         {
             // This setting is process-wide and affects every later request, not only this one.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(PatchNotesUrl);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfiguredUrl("NORLELOR_PATCH_NOTES_URL", PatchNotesUrl));
             request.UserAgent = "TeldeVik/" + Application.ProductVersion;
             request.Timeout = 6500; request.ReadWriteTimeout = 6500;
             request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
@@ -364,7 +364,8 @@ namespace TeldeVik
             // The selection is moved to the end so the formatting applies only to the text
             // appended next.
             newsBox.SelectionStart = newsBox.TextLength; newsBox.SelectionLength = 0;
-            using (var font = new Font("Segoe UI", size, style)) newsBox.SelectionFont = font;
+            // The font is not disposed here: the box keeps using the Font object it was given.
+            newsBox.SelectionFont = new Font("Segoe UI", size, style);
             // Transparent is a sentinel meaning keep the current color.
             if (color != Color.Transparent) newsBox.SelectionColor = color;
             newsBox.AppendText(text);
@@ -404,7 +405,7 @@ namespace TeldeVik
         private Manifest DownloadManifest()
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ManifestUrl);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ConfiguredUrl("NORLELOR_MANIFEST_URL", ManifestUrl));
             request.UserAgent = "TeldeVik/" + Application.ProductVersion;
             request.Timeout = 10000;
             request.ReadWriteTimeout = 10000;
@@ -412,6 +413,13 @@ namespace TeldeVik
             using (WebResponse response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8, true))
                 return json.Deserialize<Manifest>(reader.ReadToEnd());
+        }
+        private static string ConfiguredUrl(string variable, string builtIn)
+        {
+            // Like NORLELOR_UO_MANIFEST_URL: the environment variable, when set, replaces the
+            // built-in address.
+            string configured = Environment.GetEnvironmentVariable(variable);
+            return String.IsNullOrWhiteSpace(configured) ? builtIn : configured.Trim();
         }
         private void OpenUrl(string url)
         {
