@@ -107,6 +107,9 @@ namespace StandIn
         {
             using (HttpListenerResponse response = context.Response)
             {
+                // Mono's listener can drop a kept-alive connection just as the launcher reuses it
+                // (ReceiveFailure), so each answer closes its connection.
+                response.KeepAlive = false;
                 string relative = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/');
                 if (relative.Length == 0 || relative.EndsWith("/")) relative += "index.html";
                 string path = Path.GetFullPath(Path.Combine(Root, relative));
