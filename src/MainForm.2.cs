@@ -209,7 +209,7 @@ namespace TeldeVik
             {
                 string instructions = "Uma janela oficial do Ultima Online será aberta. Conclua a instalação normalmente e volte ao launcher.\n\nO launcher ficará aguardando e procurará os arquivos automaticamente quando a janela for fechada.";
                 if (ShowThemedDialog("Ultima Online", "O instalador oficial será aberto", instructions, false, "ABRIR INSTALADOR") != DialogResult.OK) return false;
-                try { Busy(true, "Aguardando a instalação oficial do Ultima Online..."); Process process = Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true }); if (process == null) throw new InvalidOperationException("O Windows não iniciou o instalador oficial."); await Task.Run(delegate { process.WaitForExit(); }); }
+                try { Busy(true, "Aguardando a instalação oficial do Ultima Online..."); using (Process process = Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true })) { if (process == null) throw new InvalidOperationException("O Windows não iniciou o instalador oficial."); await Task.Run(delegate { process.WaitForExit(); }); } }
                 catch (Exception ex) { Busy(false, "Não foi possível executar o instalador oficial."); ShowThemedDialog("Ultima Online", "O instalador não foi iniciado", ex.Message, false, "ENTENDI"); }
                 finally { Busy(false, "Procurando a instalação do Ultima Online..."); }
                 for (int attempt = 0; attempt < 4; attempt++) { string result = DetectInstalledUo(); if (HasMinimumUoData(result)) { sourceUo = Normalize(result); return true; } if (attempt < 3) await Task.Delay(500); }

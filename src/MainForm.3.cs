@@ -187,11 +187,11 @@ namespace TeldeVik
                             current = normalized; pathBox.Text = normalized; upButton.Enabled = true;
                         }
                         list.BeginUpdate(); list.Items.Clear(); foreach (FolderEntry entry in entries) list.Items.Add(entry); list.EndUpdate();
-                        candidate = current; selectedPath.Text = candidate ?? "Selecione uma unidade"; select.Enabled = candidate != null;
                         // Setting SelectedIndex raises SelectedIndexChanged, which moves candidate
-                        // from the current folder to this first entry. Select is enabled whenever
-                        // the list has entries, even at the drive list.
+                        // to this first entry, so candidate is set back to the current folder after
+                        // it. At the drive list nothing is chosen until the player picks a drive.
                         if (list.Items.Count > 0) list.SelectedIndex = 0;
+                        candidate = current; selectedPath.Text = candidate ?? "Selecione uma unidade"; select.Enabled = candidate != null;
                         list.Focus();
                     }
                     catch (Exception exception) { selectedPath.Text = "Não foi possível abrir: " + exception.Message; }

@@ -136,6 +136,19 @@ namespace TeldeVik.Tests
         }
 
         [Fact]
+        public void LocatePickerChoosesTheFolderItShowsNotItsFirstSubfolder()
+        {
+            using (var h = new Harness())
+            {
+                string uo = Path.Combine(h.Scratch, "Ultima Online");
+                foreach (string file in new[] { "client.exe", "tiledata.mul", "art.mul" }) Write(Path.Combine(uo, file), file);
+                Directory.CreateDirectory(Path.Combine(uo, "Music"));
+                Harness.Answer("SELECIONAR");
+                Assert.Equal(uo, h.Call("ShowThemedFolderPicker", "LOCALIZAR ULTIMA ONLINE", "", uo));
+            }
+        }
+
+        [Fact]
         public void ValidatePlayableNamesTheMissingFile()
         {
             using (var h = new Harness())
