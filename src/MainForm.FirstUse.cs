@@ -16,12 +16,12 @@ namespace TeldeVik
             Panel header = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.FromArgb(6, 20, 26) };
             LogoPanel logo = new LogoPanel { Location = new Point(14, 11), Size = new Size(30, 30), BackColor = Color.Transparent };
             Label badge = new Label { Text = "DAYS OF BRITANNIA", AutoSize = true, ForeColor = Color.FromArgb(225, 198, 125), Font = new Font("Segoe UI Semibold", 9.6f, FontStyle.Bold), Location = new Point(53, 16) };
-            Label status = new Label { Text = title.ToUpperInvariant(), AutoSize = false, AutoEllipsis = true, Size = new Size(Math.Max(120, dialog.ClientSize.Width - 276), 24), ForeColor = Color.FromArgb(128, 153, 154), Font = new Font("Segoe UI", 7.8f), Location = new Point(216, 17) };
+            Label caption = new Label { Text = title.ToUpperInvariant(), AutoSize = false, AutoEllipsis = true, Size = new Size(Math.Max(120, dialog.ClientSize.Width - 276), 24), ForeColor = Color.FromArgb(128, 153, 154), Font = new Font("Segoe UI", 7.8f), Location = new Point(216, 17) };
             Button close = WindowButton("×"); close.Dock = DockStyle.Right; close.Height = 52; close.Click += delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); };
             Panel line = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Color.FromArgb(28, 58, 64) };
-            header.Controls.Add(logo); header.Controls.Add(badge); header.Controls.Add(status); header.Controls.Add(close); header.Controls.Add(line);
+            header.Controls.Add(logo); header.Controls.Add(badge); header.Controls.Add(caption); header.Controls.Add(close); header.Controls.Add(line);
             MouseEventHandler drag = delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(dialog.Handle, 0xA1, new IntPtr(2), IntPtr.Zero); } };
-            header.MouseDown += drag; logo.MouseDown += drag; badge.MouseDown += drag; status.MouseDown += drag;
+            header.MouseDown += drag; logo.MouseDown += drag; badge.MouseDown += drag; caption.MouseDown += drag;
             return header;
         }
 
@@ -45,9 +45,9 @@ namespace TeldeVik
                     dialog.CancelButton = cancel;
                 }
                 Panel body = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(7, 22, 28), Padding = new Padding(28, 24, 28, 18) };
-                Label title2 = new Label { Text = heading, AutoSize = false, Dock = DockStyle.Top, Height = 38, ForeColor = Color.FromArgb(236, 231, 218), Font = new Font("Segoe UI Semibold", 10.5f, FontStyle.Bold), AutoEllipsis = false };
+                Label headingLabel = new Label { Text = heading, AutoSize = false, Dock = DockStyle.Top, Height = 38, ForeColor = Color.FromArgb(236, 231, 218), Font = new Font("Segoe UI Semibold", 10.5f, FontStyle.Bold), AutoEllipsis = false };
                 RichTextBox content = new RichTextBox { Text = message, ReadOnly = true, Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Color.FromArgb(7, 22, 28), ForeColor = Color.FromArgb(183, 196, 193), Font = new Font("Segoe UI", 9.3f), DetectUrls = false, ScrollBars = RichTextBoxScrollBars.Vertical, TabStop = false };
-                body.Controls.Add(content); body.Controls.Add(title2);
+                body.Controls.Add(content); body.Controls.Add(headingLabel);
                 dialog.Controls.Add(body); dialog.Controls.Add(footer); dialog.Controls.Add(header);
                 return dialog.ShowDialog(this);
             }

@@ -260,18 +260,18 @@ namespace TeldeVik {
     request.UserAgent="TeldeVik";request.Timeout=30000;request.ReadWriteTimeout=30000;
     request.AutomaticDecompression=System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate;
     long expected=-1;long copied=0;
-    using(var response=request.GetResponse())using(var inp=response.GetResponseStream()){
-     using(var outp=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None,128*1024,FileOptions.SequentialScan)){
+    using(var response=request.GetResponse())using(var input=response.GetResponseStream()){
+     using(var output=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None,128*1024,FileOptions.SequentialScan)){
       // ContentLength is -1 when unknown. The length check is then skipped, and the final progress
       // uses the bytes received as the total.
       long total=response.ContentLength;expected=total;
       long downloaded=0;var buffer=new byte[128*1024];int read;
-      while((read=inp.Read(buffer,0,buffer.Length))>0){
-       outp.Write(buffer,0,read);downloaded+=read;
+      while((read=input.Read(buffer,0,buffer.Length))>0){
+       output.Write(buffer,0,read);downloaded+=read;
        if(progressChanged!=null) progressChanged(downloaded,total);
       }
       // Flushed to disk before promotion so the promoted file is complete.
-      outp.Flush(true);
+      output.Flush(true);
       copied=downloaded;
       if(progressChanged!=null) progressChanged(downloaded,total>0?total:downloaded);
      }
