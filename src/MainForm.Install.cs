@@ -2,7 +2,11 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -90,14 +94,14 @@ namespace TeldeVik {
   /// Each pass resets playNow. The loop repeats only when the failure dialog returns retry, and the
   /// UI is released in finally before Play can run.
   /// </summary>
-  async System.Threading.Tasks.Task Install(){
+  async Task Install(){
    if(String.IsNullOrWhiteSpace(targetRoot) && !await ConfigureFirstUse()) return;
    try{EnsureSafePaths(true);}catch(Exception ex){ShowThemedDialog("Instalação","Pastas inválidas",FriendlyInstallError(ex),false,"ENTENDI");return;}
    bool retry;do{retry=false;bool playNow=false;
     Busy(true,"Iniciando a instalação...");var reporter=CreateProgressReporter();
     try{
-     MigrationReport report=await System.Threading.Tasks.Task.Run(()=>Prepare(reporter));
-     ReportProgress(100,"Instalação concluída");await System.Threading.Tasks.Task.Delay(450);
+     MigrationReport report=await Task.Run(()=>Prepare(reporter));
+     ReportProgress(100,"Instalação concluída");await Task.Delay(450);
      status.Text=report.HasNotices?"Instalação pronta, com avisos de migração.":"Instalação pronta.";UpdatePrimary();
      string message="O cliente está pronto para acessar o Valoria.";
      if(installMode==InstallMode.Migrate) message+="\n\n"+report.Summary()+"\n\nFalhas de migração não impediram a instalação.";
@@ -121,7 +125,7 @@ namespace TeldeVik {
     InsufficientDiskSpaceException space=current as InsufficientDiskSpaceException;
     if(space!=null) return "Espaço insuficiente no disco escolhido. Necessário: "+FormatBytes(space.Required)+". Disponível: "+FormatBytes(space.Available)+". Libere espaço ou escolha outro local.";
     if(current is UnauthorizedAccessException) return "O Windows bloqueou a gravação na pasta escolhida. Escolha uma pasta dentro do seu perfil, verifique o antivírus ou execute o launcher com permissão adequada.";
-    if(current is System.Net.WebException) return "O download foi interrompido. Verifique a internet, firewall ou antivírus e tente novamente.";
+    if(current is WebException) return "O download foi interrompido. Verifique a internet, firewall ou antivírus e tente novamente.";
     if(current is InvalidDataException || current is CryptographicException) return "Um componente baixado está incompleto ou inválido. Ao tentar novamente, o launcher baixará apenas o que precisar.";
     // EndOfStreamException derives from IOException, so a short download lands here rather than on
     // the WebException message.
@@ -157,7 +161,7 @@ namespace TeldeVik {
   static long EstimateRequiredSpace(string uoSource,bool alreadyInstalled){
    if(alreadyInstalled) return 512L*1024*1024;
    long activeBytes=0;
-   try{if(!String.IsNullOrWhiteSpace(uoSource) && Directory.Exists(uoSource)) activeBytes=System.Linq.Enumerable.Sum(Directory.EnumerateFiles(uoSource,"*",SearchOption.AllDirectories),path=>SafeLength(path));}catch{}
+   try{if(!String.IsNullOrWhiteSpace(uoSource) && Directory.Exists(uoSource)) activeBytes=Directory.EnumerateFiles(uoSource,"*",SearchOption.AllDirectories).Sum(path=>SafeLength(path));}catch{}
    return Math.Max(4L*1024*1024*1024,activeBytes+1024L*1024*1024);
   }
 
@@ -187,7 +191,7 @@ namespace TeldeVik {
    EnsureSafePaths(true);
    ValidateDiskSpace(targetRoot,EstimateRequiredSpace(sourceUo,Installed));
    // This assignment replaces the process-wide protocol set rather than adding to it.
-   System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
+   ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
    Directory.CreateDirectory(targetRoot);Directory.CreateDirectory(Path.Combine(targetRoot,"Downloads"));
    Report(reporter,3,"Obtendo a lista de componentes");
    MigrationReport report=new MigrationReport();
@@ -217,7 +221,7 @@ namespace TeldeVik {
   void PreparePackages(Manifest manifest,IProgress<InstallProgress> reporter,int phaseStart,int phaseEnd){
    if(manifest==null || manifest.packages==null) throw new InvalidDataException("O manifesto de componentes está vazio.");
    // Null entries and entries without a name are dropped before counting.
-   var packages=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(manifest.packages,value=>value!=null && !String.IsNullOrWhiteSpace(value.name)));
+   var packages=manifest.packages.Where(value=>value!=null && !String.IsNullOrWhiteSpace(value.name)).ToArray();
    if(packages.Length==0) throw new InvalidDataException("Nenhum componente foi informado pelo servidor.");
    string downloads=Path.Combine(targetRoot,"Downloads");
    string staging=Path.Combine(targetRoot,".install-staging");
@@ -256,9 +260,9 @@ namespace TeldeVik {
    // The finally removes it on every failure.
    string tmp=destination+".download-"+Guid.NewGuid().ToString("N");
    try{
-    var request=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+    var request=(HttpWebRequest)WebRequest.Create(url);
     request.UserAgent="TeldeVik";request.Timeout=30000;request.ReadWriteTimeout=30000;
-    request.AutomaticDecompression=System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate;
+    request.AutomaticDecompression=DecompressionMethods.GZip | DecompressionMethods.Deflate;
     long expected=-1;long copied=0;
     using(var response=request.GetResponse())using(var input=response.GetResponseStream()){
      using(var output=new FileStream(tmp,FileMode.Create,FileAccess.Write,FileShare.None,128*1024,FileOptions.SequentialScan)){
@@ -282,9 +286,9 @@ namespace TeldeVik {
   }
   static void ExtractArchiveWithProgress(string archive,string destination,Action<long,long> progressChanged){
    string root=Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
-   using(var zip=System.IO.Compression.ZipFile.OpenRead(archive)){
+   using(var zip=ZipFile.OpenRead(archive)){
     // The total counts only file entries, since an empty Name marks a directory entry.
-    long total=System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(zip.Entries,entry=>!String.IsNullOrEmpty(entry.Name)),entry=>entry.Length);
+    long total=zip.Entries.Where(entry=>!String.IsNullOrEmpty(entry.Name)).Sum(entry=>entry.Length);
     long done=0;
     foreach(var entry in zip.Entries){
      string name=entry.FullName.Replace('/',Path.DirectorySeparatorChar);
@@ -311,7 +315,7 @@ namespace TeldeVik {
    // Directories are created first so that empty ones are carried over too.
    foreach(string dir in Directory.GetDirectories(source,"*",SearchOption.AllDirectories)) Directory.CreateDirectory(Path.Combine(destination,Rel(source,dir)));
    string[] files=Directory.GetFiles(source,"*",SearchOption.AllDirectories);
-   long total=System.Linq.Enumerable.Sum(files,file=>SafeLength(file));
+   long total=files.Sum(file=>SafeLength(file));
    long done=0;
    foreach(string file in files) AtomicCopyFileWithProgress(file,Path.Combine(destination,Rel(source,file)),overwrite,delta=>{done+=delta;if(progressChanged!=null)progressChanged(done,total);});
    if(progressChanged!=null)progressChanged(total,total);
