@@ -157,7 +157,7 @@ namespace TeldeVik
             targetRoot = Path.Combine(oldParent.FullName, "NorleLorShard");
             List<string> found = new List<string>(); found.Add(!string.IsNullOrWhiteSpace(sourceUo) ? "Ultima Online: encontrado" : "Ultima Online: não encontrado; será solicitado separadamente"); found.Add(!string.IsNullOrWhiteSpace(sourceClassicUo) ? "ClassicUO: encontrado" : "ClassicUO: não encontrado; suas opções não serão importadas"); found.Add(!string.IsNullOrWhiteSpace(sourceRazor) ? "Razor: encontrado" : "Razor: não encontrado; suas configurações não serão importadas");
             if (ShowThemedDialog("Análise concluída", "Conteúdo localizado", string.Join("\n", found) + "\n\nItens ausentes ou incompatíveis serão avisados e ignorados.", false, "CONTINUAR") != DialogResult.OK) return false;
-            bool needsUo = !HasMinimumUoData(sourceUo); if (needsUo) needsUo = !await EnsureOfficialUoSource(); if (needsUo) return false;
+            if (!HasMinimumUoData(sourceUo) && !await EnsureOfficialUoSource()) return false;
             return ConfirmFolders("REAPROVEITAR DADOS", sourceRoot, targetRoot);
         }
 

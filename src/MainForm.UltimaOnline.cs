@@ -166,8 +166,7 @@ namespace TeldeVik
                 toolPanel.Controls.Add(instructionLabel); toolPanel.Controls.Add(drivesButton); toolPanel.Controls.Add(upButton); toolPanel.Controls.Add(pathBox);
                 var list = new FolderListBox { Dock = DockStyle.Fill };
                 var listPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 0, 20, 16), BackColor = Color.FromArgb(7, 22, 28) }; listPanel.Controls.Add(list);
-                Action<string> navigate = null;
-                navigate = delegate(string path)
+                Action<string> navigate = delegate(string path)
                 {
                     try
                     {
